@@ -54,6 +54,7 @@ static unsigned gainval(int ch, int g) { return 32784 + ch * 16 + g * 4; }
 static int offset(int ch, int g) { return ch - 3 * g - 4; }
 static short raw(int ch, int g) { return round_clip((code(ch, g) - offset(ch, g)) * 32768.0 / gainval(ch, g)); }
 static int calib(int ch, int g, short r) { return round_clip(r * (double)gainval(ch, g) / 32768 + offset(ch, g)); }
+static float volts(int hex, int g) { return hex * range[g] / 32767; }
 
 static unsigned divide(unsigned rate)
 {
@@ -143,7 +144,7 @@ short pac_i8012W_Read_AIALL(int slot, int chcnt, int gain, float *val)
     short hex[16];
     short ret = pac_i8012W_Read_AIHexALL(slot, chcnt, gain, hex);
     for (int ch = 0; !ret && ch < chcnt; ch++)
-        val[ch] = hex[ch] * range[gain] / 32767;
+        val[ch] = volts(hex[ch], gain);
     return ret;
 }
 
@@ -152,7 +153,7 @@ short pac_i8012W_Read_AI(int slot, int ch, int gain, float *val)
     short hex;
     short ret = pac_i8012W_Read_AIHex(slot, ch, gain, &hex);
     if (!ret)
-        *val = hex * range[gain] / 32767;
+        *val = volts(hex, gain);
     return ret;
 }
 
@@ -281,6 +282,6 @@ short pac_i8012W_CalibrationFloat(int slot, int ch, int gain, short rawcode, flo
     short hex;
     short ret = pac_i8012W_CalibrationHEX(slot, ch, gain, rawcode, &hex);
     if (!ret)
-        *fval = hex * range[gain] / 32767;
+        *fval = volts(hex, gain);
     return ret;
 }

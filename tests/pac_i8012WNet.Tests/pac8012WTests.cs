@@ -18,6 +18,14 @@ namespace pac_i8012WNet.Tests
             return val;
         }
 
+        private static void StartScan(int slot, int chcnt, uint rate)
+        {
+            uint real = 0;
+            Init(slot);
+            ConfigMagicScan(slot, 0, chcnt, 0, rate, ref real);
+            StartMagicScan(slot);
+        }
+
         [Fact]
         public void InitAnswersIdErrorWithoutModule()
         {
@@ -97,10 +105,7 @@ namespace pac_i8012WNet.Tests
         [Fact]
         public void FIFOOverrunAnswersFIFOFull()
         {
-            Init(3);
-            uint real = 0;
-            ConfigMagicScan(3, 0, 1, 0, 1000000, ref real);
-            StartMagicScan(3);
+            StartScan(3, 1, 1000000);
             Thread.Sleep(20);
             short n = 0;
             Assert.Equal((short)ErrorCode.FIFO_FULL, ReadFIFONonBlock(3, new short[1], 1, ref n));
@@ -110,9 +115,7 @@ namespace pac_i8012WNet.Tests
         [Fact]
         public void ISRFiresOnceUntilClearINT()
         {
-            Init(4);
-            uint real = 0;
-            ConfigMagicScan(4, 0, 2, 0, 1000, ref real);
+            StartScan(4, 2, 1000);
             int calls = 0;
             short n = 0;
             short[] data = new short[8];
@@ -122,7 +125,6 @@ namespace pac_i8012WNet.Tests
                 Interlocked.Increment(ref calls);
             };
             Assert.Equal(0, InstallMagicScanISR(4, isr, 8));
-            StartMagicScan(4);
             Thread.Sleep(100);
             Assert.Equal(1, calls);
             Assert.Equal(8, n);
@@ -150,12 +152,10 @@ namespace pac_i8012WNet.Tests
         [Fact]
         public void CalibrationTurnsRawFIFOCodeBack()
         {
-            Init(1);
-            uint real = 0;
-            ConfigMagicScan(1, 0, 1, 0, 1000, ref real);
-            StartMagicScan(1);
+            StartScan(1, 1, 1000);
             short[] raw = new short[1];
-            ReadFIFOBlock(1, raw, 1, ref real);
+            uint read = 0;
+            ReadFIFOBlock(1, raw, 1, ref read);
             StopMagicScan(1);
             ushort gain = 0;
             short offset = 0, hex = 0;
