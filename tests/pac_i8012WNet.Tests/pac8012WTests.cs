@@ -119,22 +119,24 @@ namespace pac_i8012WNet.Tests
             int calls = 0;
             short n = 0;
             short[] data = new short[8];
-            IsrFunction isr = slot =>
+            // installed from a frame of its own: only the wrapper keeps the handler through the collection below
+            void Install() => Assert.Equal(0, InstallMagicScanISR(4, slot =>
             {
                 ReadFIFOISR(slot, data, ref n);
                 Interlocked.Increment(ref calls);
-            };
-            Assert.Equal(0, InstallMagicScanISR(4, isr, 8));
+            }, 8));
+            Install();
             Thread.Sleep(100);
             Assert.Equal(1, calls);
             Assert.Equal(8, n);
             Assert.Equal(volts[1], Calibrated(4, 1, data[7]), 0.001);
+            System.GC.Collect();
+            System.GC.WaitForPendingFinalizers();
             ClearINT(4);
             Thread.Sleep(100);
             Assert.Equal(2, calls);
             UnInstallMagicScanISR(4);
             StopMagicScan(4);
-            System.GC.KeepAlive(isr);
         }
 
         [Fact]

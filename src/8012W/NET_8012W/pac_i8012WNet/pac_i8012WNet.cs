@@ -119,6 +119,9 @@ namespace pac8012WNet
 
         public delegate void IsrFunction(int slot);
 
+        // installed ISRs, kept from collection while the driver may call them
+        private static System.Collections.Concurrent.ConcurrentDictionary<int, IsrFunction> isrFunctions = new System.Collections.Concurrent.ConcurrentDictionary<int, IsrFunction>();
+
         public static short ConfigMagicScan(int slot, int gain, int chcnt, int type, uint samplerate, ref uint realrate)
         {
             return LANNOTRA.pac_i8012W_ConfigMagicScan(slot, gain, chcnt, type, samplerate, ref realrate);
@@ -151,12 +154,22 @@ namespace pac8012WNet
 
         public static short InstallMagicScanISR(int slot, IsrFunction isr, System.Int16 leveltype)
         {
-            return LANNOTRA.pac_i8012W_InstallMagicScanISR(slot, isr, leveltype);
+            short ret = LANNOTRA.pac_i8012W_InstallMagicScanISR(slot, isr, leveltype);
+            if (ret == (short)ErrorCode.NoError)
+            {
+                isrFunctions[slot] = isr;
+            }
+            return ret;
         }
 
         public static short UnInstallMagicScanISR(int slot)
         {
-            return LANNOTRA.pac_i8012W_UnInstallMagicScanISR(slot);
+            short ret = LANNOTRA.pac_i8012W_UnInstallMagicScanISR(slot);
+            if (ret == (short)ErrorCode.NoError)
+            {
+                isrFunctions.TryRemove(slot, out _);
+            }
+            return ret;
         }
 
         public static short ClearINT(int slot)
