@@ -5,7 +5,7 @@ namespace pac8012WNet
         /*************
          * DLLImport *
          *************/
-        private class LANNOTRA
+        private class NativeMethods
         {
         //------  Standard library functions ------
         [System.Runtime.InteropServices.DllImport("pac_i8012W.dll")]
@@ -67,18 +67,18 @@ namespace pac8012WNet
 
         public static short Init(int slot)
         {
-            return LANNOTRA.pac_i8012W_Init(slot);
+            return NativeMethods.pac_i8012W_Init(slot);
         }
 
         public static short LibVersion()
         {
-            return LANNOTRA.pac_i8012W_GetLibVersion();
+            return NativeMethods.pac_i8012W_GetLibVersion();
         }
 
         public static string LibDate()
         {
             byte[] date = new byte[32];
-            LANNOTRA.pac_i8012W_GetLibDate(date);
+            NativeMethods.pac_i8012W_GetLibDate(date);
             return AscArr2Str(date);
         }
 
@@ -90,27 +90,27 @@ namespace pac8012WNet
 
         public static short FirmwareVersion(int slot)
         {
-            return LANNOTRA.pac_i8012W_GetFirmwareVersion(slot);
+            return NativeMethods.pac_i8012W_GetFirmwareVersion(slot);
         }
 
         public static short ReadAI(int slot, int ch, int gain, ref float val)
         {
-            return LANNOTRA.pac_i8012W_Read_AI(slot, ch, gain, ref val);
+            return NativeMethods.pac_i8012W_Read_AI(slot, ch, gain, ref val);
         }
 
         public static short ReadAIALL(int slot, int chcnt, int gain, float[] val)
         {
-            return LANNOTRA.pac_i8012W_Read_AIALL(slot, chcnt, gain, val);
+            return NativeMethods.pac_i8012W_Read_AIALL(slot, chcnt, gain, val);
         }
 
         public static short ReadAIHex(int slot, int ch, int gain, ref System.Int16 val)
         {
-            return LANNOTRA.pac_i8012W_Read_AIHex(slot, ch, gain, ref val);
+            return NativeMethods.pac_i8012W_Read_AIHex(slot, ch, gain, ref val);
         }
 
         public static short ReadAIHex(int slot, int chcnt, int gain, System.Int16[] val)
         {
-            return LANNOTRA.pac_i8012W_Read_AIHexALL(slot, chcnt, gain, val);
+            return NativeMethods.pac_i8012W_Read_AIHexALL(slot, chcnt, gain, val);
         }
 
         /***********************
@@ -124,37 +124,37 @@ namespace pac8012WNet
 
         public static short ConfigMagicScan(int slot, int gain, int chcnt, int type, uint samplerate, ref uint realrate)
         {
-            return LANNOTRA.pac_i8012W_ConfigMagicScan(slot, gain, chcnt, type, samplerate, ref realrate);
+            return NativeMethods.pac_i8012W_ConfigMagicScan(slot, gain, chcnt, type, samplerate, ref realrate);
         }
 
         public static short StartMagicScan(int slot)
         {
-            return LANNOTRA.pac_i8012W_StartMagicScan(slot);
+            return NativeMethods.pac_i8012W_StartMagicScan(slot);
         }
 
         public static short StopMagicScan(int slot)
         {
-            return LANNOTRA.pac_i8012W_StopMagicScan(slot);
+            return NativeMethods.pac_i8012W_StopMagicScan(slot);
         }
 
         public static short ReadFIFOBlock(int slot, System.Int16[] FIFOData, uint cnt, ref uint readFIFOcnt)
         {
-            return LANNOTRA.pac_i8012W_Read_FIFO_Block(slot, FIFOData, cnt, ref readFIFOcnt);
+            return NativeMethods.pac_i8012W_Read_FIFO_Block(slot, FIFOData, cnt, ref readFIFOcnt);
         }
 
         public static short ReadFIFONonBlock(int slot, System.Int16[] FIFOData, uint cnt, ref System.Int16 readFIFOcnt)
         {
-            return LANNOTRA.pac_i8012W_Read_FIFO_NonBlock(slot, FIFOData, cnt, ref readFIFOcnt);
+            return NativeMethods.pac_i8012W_Read_FIFO_NonBlock(slot, FIFOData, cnt, ref readFIFOcnt);
         }
 
         public static short ReadFIFOISR(int slot, System.Int16[] hexData, ref System.Int16 readFIFOcnt)
         {
-            return LANNOTRA.pac_i8012W_ReadFIFO_ISR(slot, hexData, ref readFIFOcnt);
+            return NativeMethods.pac_i8012W_ReadFIFO_ISR(slot, hexData, ref readFIFOcnt);
         }
 
         public static short InstallMagicScanISR(int slot, IsrFunction isr, System.Int16 leveltype)
         {
-            short ret = LANNOTRA.pac_i8012W_InstallMagicScanISR(slot, isr, leveltype);
+            short ret = NativeMethods.pac_i8012W_InstallMagicScanISR(slot, isr, leveltype);
             if (ret == (short)ErrorCode.NoError)
             {
                 isrFunctions[slot] = isr;
@@ -164,7 +164,7 @@ namespace pac8012WNet
 
         public static short UnInstallMagicScanISR(int slot)
         {
-            short ret = LANNOTRA.pac_i8012W_UnInstallMagicScanISR(slot);
+            short ret = NativeMethods.pac_i8012W_UnInstallMagicScanISR(slot);
             if (ret == (short)ErrorCode.NoError)
             {
                 isrFunctions.TryRemove(slot, out _);
@@ -174,37 +174,37 @@ namespace pac8012WNet
 
         public static short ClearINT(int slot)
         {
-            return LANNOTRA.pac_i8012W_ClearINT(slot);
+            return NativeMethods.pac_i8012W_ClearINT(slot);
         }
 
         public static short ConfigTrigOut(int slot, uint samplerate, ref uint realrate)
         {
-            return LANNOTRA.pac_i8012W_ConfigTrigOut(slot, samplerate, ref realrate);
+            return NativeMethods.pac_i8012W_ConfigTrigOut(slot, samplerate, ref realrate);
         }
 
         public static short EnableTrigOut(int slot)
         {
-            return LANNOTRA.pac_i8012W_Enable_TrigOut(slot);
+            return NativeMethods.pac_i8012W_Enable_TrigOut(slot);
         }
 
         public static short DisableTrigOut(int slot)
         {
-            return LANNOTRA.pac_i8012W_Disable_TrigOut(slot);
+            return NativeMethods.pac_i8012W_Disable_TrigOut(slot);
         }
 
         public static short ReadGainOffset(int slot, int ch, int gain, ref ushort GainValue, ref System.Int16 offsetValue)
         {
-            return LANNOTRA.pac_i8012W_ReadGainOffset(slot, ch, gain, ref GainValue, ref offsetValue);
+            return NativeMethods.pac_i8012W_ReadGainOffset(slot, ch, gain, ref GainValue, ref offsetValue);
         }
 
         public static short CalibrationHEX(int slot, int ch, int gain, System.Int16 raw, ref System.Int16 hval)
         {
-            return LANNOTRA.pac_i8012W_CalibrationHEX(slot, ch, gain, raw, ref hval);
+            return NativeMethods.pac_i8012W_CalibrationHEX(slot, ch, gain, raw, ref hval);
         }
 
         public static short CalibrationFloat(int slot, int ch, int gain, System.Int16 raw, ref float fval)
         {
-            return LANNOTRA.pac_i8012W_CalibrationFloat(slot, ch, gain, raw, ref fval);
+            return NativeMethods.pac_i8012W_CalibrationFloat(slot, ch, gain, raw, ref fval);
         }
     }
 
